@@ -163,6 +163,10 @@ namespace Config.Tests
       Assert.Null(Key(MForm.RegName));
       Assert.False(Directory.Exists(MForm.ProgFilesName));
       Assert.All(new[] { "Icon.ico", "SAC.exe", "Editor.exe" }, file => Assert.False(File.Exists(file), file));
+
+      Click(CB("AssociateDotSAC"));
+      Assert.Equal(new[] { "Restart needed" }, Apply(DialogResult.No));
+      Assert.All(new[] { "Executor.exe", "Icon.ico", "Editor.exe" }, file => Assert.True(File.Exists(Installed(file)), file));
     }
 
     [Fact]

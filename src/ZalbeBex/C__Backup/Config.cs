@@ -332,6 +332,8 @@ namespace Config
           IsUnkn = true;
         var fshell = Program.OpenOrCreate(freg, "shell");
         fshell.SetValue("", "exec");
+        if (!File.Exists("SAC.exe")) // unpacked at start, deleted by a save without the association
+          FileFromStream("SAC.exe", PS.GetResourceStream("SAC.exe"));
         File.Copy("SAC.exe", ProgFilesName + "\\Executor.exe", true);
         var fexec = Program.OpenOrCreate(fshell, "exec");
         fexec.SetValue("", LocaleData.LocaleData.Translate("Exec"));
@@ -341,6 +343,8 @@ namespace Config
         fexec.Close();
         if (Parameter.All["AddIcon"].GetCBChecked())
         {
+          if (!File.Exists("Icon.ico"))
+            FileFromStream("Icon.ico", PS.GetResourceStream("Icon.ico"));
           File.Copy("Icon.ico", ProgFilesName + "\\Icon.ico", true);
           if (!Program.ExistsSubKey(freg, "DefaultIcon"))
             IsUnkn = true;
@@ -380,6 +384,8 @@ namespace Config
         }
         if (Parameter.All["AddEdit"].GetCBChecked())
         {
+          if (!File.Exists("Editor.exe"))
+            FileFromStream("Editor.exe", PS.GetResourceStream("Editor.exe"));
           File.Copy("Editor.exe", ProgFilesName + "\\Editor.exe", true);
           if (!Program.ExistsSubKey(fshell, "edit"))
           {
