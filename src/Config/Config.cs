@@ -130,10 +130,10 @@ namespace Config
     }
     internal ButtonParameter(string Name, ClickHandler Click) : base(Name)
     {
-      var dummy = new ClickRelay(Click);
+      var relay = new ClickRelay(Click);
       Program.f.Controls.Add(Button = new Button());
-      if (dummy.Click != null)
-        Button.Click += dummy.OnClick;
+      if (relay.Click != null)
+        Button.Click += relay.OnClick;
       Button.AutoSize = true;
     }
   }
@@ -232,8 +232,8 @@ namespace Config
       var root = Registry.ClassesRoot;
       var fsac = root.OpenSubKey(".sac");
       var RegSacMatches = (fsac != null) && (fsac.GetValue("") as string == RegName);
-      var RegExistsUnkn = RegSacMatches || Program.ExistsSubKey(root, RegName);
-      if (!RegExistsUnkn)
+      var RegExists = RegSacMatches || Program.ExistsSubKey(root, RegName);
+      if (!RegExists)
         fsac?.Close();
       else
       {
@@ -269,16 +269,16 @@ namespace Config
 
     internal void Save()
     {
-      var IsUnkn = false;
+      var NeedRestart = false;
       if (Parameter.All["AssociateDotSAC"].GetCBChecked())
       {
         var freg = Registry.ClassesRoot.OpenSubKey(".sac");
         if (freg == null) // if extension key missing then ~ExistsSubKey('ShellNew')
-          IsUnkn = true;
+          NeedRestart = true;
         else
         {
           if (!Program.ExistsSubKey(freg, "ShellNew"))
-            IsUnkn = true;
+            NeedRestart = true;
           while ((freg != null) && (freg.GetValue("") as string != RegName))
           {
             var res = MessageBox.Show(string.Format(LocaleData.LocaleData.Translate("Text|reg used"), freg.GetValue("")), LocaleData.LocaleData.Translate("Cap|reg used"), MessageBoxButtons.AbortRetryIgnore);
@@ -315,11 +315,11 @@ namespace Config
         freg = Registry.ClassesRoot.OpenSubKey(RegName, true);
         if (freg != null)
         {
-          if (freg.GetValue("version") is int IVER)
+          if (freg.GetValue("version") is int RegVersion)
           {
-            if (IVER > version)
+            if (RegVersion > version)
             {
-              if (MessageBox.Show(string.Format(LocaleData.LocaleData.Translate("Text|reg ver"), IVER, MForm.version), LocaleData.LocaleData.Translate("Cap|reg ver"), MessageBoxButtons.OKCancel) != DialogResult.OK)
+              if (MessageBox.Show(string.Format(LocaleData.LocaleData.Translate("Text|reg ver"), RegVersion, MForm.version), LocaleData.LocaleData.Translate("Cap|reg ver"), MessageBoxButtons.OKCancel) != DialogResult.OK)
                 return;
             }
           }
@@ -329,7 +329,7 @@ namespace Config
         freg.SetValue("", "SAC Script");
         freg.SetValue("version", MForm.version);
         if (!Program.ExistsSubKey(freg, "shell"))
-          IsUnkn = true;
+          NeedRestart = true;
         var fshell = Program.OpenOrCreate(freg, "shell");
         fshell.SetValue("", "exec");
         if (!File.Exists("SAC.exe")) // unpacked at start, deleted by a save without the association
@@ -347,7 +347,7 @@ namespace Config
             FileFromStream("Icon.ico", PS.GetResourceStream("Icon.ico"));
           File.Copy("Icon.ico", ProgFilesName + "\\Icon.ico", true);
           if (!Program.ExistsSubKey(freg, "DefaultIcon"))
-            IsUnkn = true;
+            NeedRestart = true;
           var freicon = Program.OpenOrCreate(freg, "DefaultIcon");
           freicon.SetValue("", string.Format("\"{0}\\Icon.ico\"", ProgFilesName));
           freicon.Close();
@@ -358,14 +358,14 @@ namespace Config
           if (Program.ExistsSubKey(freg, "DefaultIcon"))
           {
             freg.DeleteSubKey("DefaultIcon");
-            IsUnkn = true;
+            NeedRestart = true;
           }
         }
         if (Parameter.All["AddConfLaunch"].GetCBChecked())
         {
           if (!Program.ExistsSubKey(fshell, "params_exec"))
           {
-            IsUnkn = true;
+            NeedRestart = true;
           }
           var fpexec = Program.OpenOrCreate(fshell, "params_exec");
           fpexec.SetValue("", LocaleData.LocaleData.Translate("ConfLaunch"));
@@ -379,7 +379,7 @@ namespace Config
           if (Program.ExistsSubKey(fshell, "params_exec"))
           {
             fshell.DeleteSubKeyTree("params_exec");
-            IsUnkn = true;
+            NeedRestart = true;
           }
         }
         if (Parameter.All["AddEdit"].GetCBChecked())
@@ -389,7 +389,7 @@ namespace Config
           File.Copy("Editor.exe", ProgFilesName + "\\Editor.exe", true);
           if (!Program.ExistsSubKey(fshell, "edit"))
           {
-            IsUnkn = true;
+            NeedRestart = true;
           }
           var fedit = Program.OpenOrCreate(fshell, "edit");
           fedit.SetValue("", GL.Translate("Edit"));
@@ -403,7 +403,7 @@ namespace Config
           if (Program.ExistsSubKey(fshell, "edit"))
           {
             fshell.DeleteSubKeyTree("edit");
-            IsUnkn = true;
+            NeedRestart = true;
           }
         }
         // ########## ProgID.shell{.verb} ########## //
@@ -423,7 +423,7 @@ namespace Config
         if (Program.ExistsSubKey(Registry.ClassesRoot, RegName))
         {
           Registry.ClassesRoot.DeleteSubKeyTree(RegName);
-          IsUnkn = true;
+          NeedRestart = true;
         }
 
         var fsac = Registry.ClassesRoot.OpenSubKey(".sac");
@@ -434,7 +434,7 @@ namespace Config
           if (partner == RegName)
           {
             Registry.ClassesRoot.DeleteSubKeyTree(".sac");
-            IsUnkn = true;
+            NeedRestart = true;
           }
         }
         DeleteFolder(ProgFilesName);
@@ -445,9 +445,9 @@ namespace Config
         File.Delete("SAC.exe");
         File.Delete("Editor.exe");
 
-        IsUnkn = true;
+        NeedRestart = true;
       }
-      if (!IsUnkn)
+      if (!NeedRestart)
         return;
       if (MessageBox.Show(LocaleData.LocaleData.Translate("Text|NeedRestart"), LocaleData.LocaleData.Translate("Cap|NeedRestart"), MessageBoxButtons.YesNo) == DialogResult.Yes)
       {
