@@ -39,14 +39,9 @@ namespace Config
 
     internal override bool GetCBChecked()
     {
-      bool Result;
       if ((Parent is CBParameter) && !Parent.GetCBChecked())
-      {
-        Result = false;
-      }
-      else
-        Result = CheckBox.CheckState != CheckState.Unchecked;
-      return Result;
+        return false;
+      return CheckBox.CheckState != CheckState.Unchecked;
     }
 
     internal override void ValidatePos(int x, ref int y, ref int maxw)
